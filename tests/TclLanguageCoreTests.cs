@@ -116,8 +116,11 @@ public class TclLanguageCoreTests
             puts [string length [string trim " x  "]]
             puts [string length [string trimleft " x  "]]
             puts [string length [string trimright " x  "]]
+            puts [string length [string trim "   "]]
+            puts [string length [string trimleft "   "]]
+            puts [string length [string trimright "   "]]
             """;
-        Assert.Equal((0, "\n\nb\nhello\n\n2\n3\n1\n-1\n1\n1\n3\n2\n"), Run(script));
+        Assert.Equal((0, "\n\nb\nhello\n\n2\n3\n1\n-1\n1\n1\n3\n2\n0\n0\n0\n"), Run(script));
     }
 
     [Fact]
