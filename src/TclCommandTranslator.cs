@@ -323,7 +323,8 @@ internal sealed class TclCommandTranslator
         // unknown barewords and function names.
         foreach(Match match in Regex.Matches(Regex.Replace(text,@"""(?:\\.|[^""\\])*""",@""""""),@"\b[A-Za-z_][A-Za-z0-9_]*\b"))
             if(match.Value != "strcmp" && match.Value != "tcl_frame_get" && match.Value != "tcl_numeric") Error("Unsupported Tcl expression syntax.",origin);
-        return text;
+        // C's % takes integers, so a variable or number on either side of it is cast to long.
+        return ReplaceOutsideQuotes(text,segment=>Regex.Replace(segment,@"(tcl_numeric\(tcl_frame_get\(\d+\)\)|\d+(?:\.\d*)?)\s*%\s*(?=tcl_numeric|\d)","(long)$1 % (long)"));
     }
     private static bool IsInsideQuotedLiteral(string source,int position)
     {

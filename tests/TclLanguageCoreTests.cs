@@ -130,6 +130,22 @@ public class TclLanguageCoreTests
         Assert.Equal([-1, 0, 1], lines[..3].Select(line => Math.Sign(int.Parse(line))));
     }
 
+    [Fact]
+    public void ExpressionsTakeRemaindersAndWordOperators()
+    {
+        const string script = """
+            set i 7
+            set a 9
+            set b 4
+            puts [expr {$i % 2}]
+            puts [expr {$a % $b}]
+            puts [expr {17 % $b + 1}]
+            if {$a > 5 and not ($b > 5)} { puts and }
+            if {$a eq "9" or $b ne "4"} { puts eq }
+            """;
+        Assert.Equal((0, "1\n1\n2\nand\neq\n"), Run(script));
+    }
+
     [Theory]
     [InlineData("proc down {} { down }\ndown", "Tcl procedure stack limit exceeded\n")]
     [InlineData("set s \"1234567890123456789012345678901234567890\"\nwhile {1} { set s $s }", "Tcl string arena exhausted\n")]
