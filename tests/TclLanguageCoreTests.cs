@@ -86,6 +86,16 @@ public class TclLanguageCoreTests
         Assert.All(Core.CompletionWords, word => Assert.Equal(word, Regex.Match(word, keyword).Value));
     }
 
+    [Fact]
+    public void ManualNamesEveryAcceptedCommand()
+    {
+        var manual = Core.GetManualMarkdown();
+        string[] commands = ["set", "puts", "gets", "expr", "if", "elseif", "else", "while", "for", "foreach", "proc", "return", "break", "continue",
+            "string length", "string equal", "string compare", "string first", "string last", "string index", "string range",
+            "string tolower", "string toupper", "string trim", "string trimleft", "string trimright"];
+        Assert.All(commands, command => Assert.Matches($@"\b{command}\b", manual));
+    }
+
     [Theory]
     [InlineData("break", "break is valid only inside a loop.")]
     [InlineData("for {continue} {0} {} {}", "continue is valid only inside a loop.")]
