@@ -23,7 +23,9 @@ switch (args)
                     Console.WriteLine($"{line + 1}:{match.Index + 1} {rule.Category} {match.Value}");
         return 0;
     case ["--c", var file]:
-        return Translate(file, out var c) ? Print(c) : 1;
+        if (!Translate(file, out var c)) return 1;
+        Console.Write(c);
+        return 0;
     case [var file] when !file.StartsWith("--"):
         if (!Translate(file, out var generated)) return 1;
         string program;
@@ -39,12 +41,6 @@ switch (args)
     default:
         Console.Error.WriteLine("usage: example FILE.tcl | --c FILE | --manual | --highlight FILE | --complete PREFIX");
         return 1;
-}
-
-static int Print(string text)
-{
-    Console.Write(text);
-    return 0;
 }
 
 // The host opens only files whose extension the language core names.
