@@ -113,6 +113,7 @@ internal sealed class TclCommandTranslator
         // A negative first is clamped to 0 and a last past the end is clamped to length - 1; for
         // "hello" with 1 and 99 the result is "ello", and first > last gives "".
         output.AppendLine("static const char *tcl_string_range(const char *value, long first, long last) { size_t length = strlen(value); if (first < 0) first = 0; if (last < 0 || (unsigned long)first >= length || first > last) return tcl_store(\"\"); if ((unsigned long)last >= length) last = (long)length - 1; size_t count = (size_t)(last - first + 1); char *buffer = (char *)malloc(count + 1); if (!buffer) tcl_fail(\"Tcl temporary allocation failed\"); memcpy(buffer, value + first, count); buffer[count] = 0; const char *result = tcl_store(buffer); free(buffer); return result; }");
+        output.AppendLine("static const char *tcl_concat(const char *left, const char *right) { size_t length = strlen(left); char *buffer = (char *)malloc(length + strlen(right) + 1); if (!buffer) tcl_fail(\"Tcl temporary allocation failed\"); memcpy(buffer, left, length); strcpy(buffer + length, right); const char *result = tcl_store(buffer); free(buffer); return result; }");
         output.AppendLine("static const char *tcl_string_case(const char *value, int upper) { size_t length = strlen(value); char *buffer = (char *)malloc(length + 1); if (!buffer) tcl_fail(\"Tcl temporary allocation failed\"); for (size_t i = 0; i < length; ++i) buffer[i] = (char)(upper ? toupper((unsigned char)value[i]) : tolower((unsigned char)value[i])); buffer[length] = 0; const char *result = tcl_store(buffer); free(buffer); return result; }");
         // Mode 0 trims both ends, 1 only the left and 2 only the right; begin never exceeds length
         // because the right scan stops at first, where the left scan stopped.
@@ -147,7 +148,7 @@ internal sealed class TclCommandTranslator
                 if(!topLevel) Error("Procedures must be declared at top level.",command); Count(args,3,command,"proc name {parameters} {body}");
                 var name=Name(args[0]); if(!_procedureNames.Add(name)) Error("Duplicate procedure '"+name+"'.",args[0]);
                 if(args[1].Kind!=TclTokenKindNode.Group||args[2].Kind!=TclTokenKindNode.Group) Error("proc parameters and body must be braced.",args[1]);
-                var parameters=TclLexer.Tokenize(args[1].Text).Where(token=>token.Kind!=TclTokenKindNode.End).Select(Name).ToList(); if(parameters.Distinct(StringComparer.Ordinal).Count()!=parameters.Count) Error("Duplicate procedure parameter.",args[1]);
+                var parameters=TclLexer.Tokenize(args[1].Text).Where(token=>token.Kind is not TclTokenKindNode.End and not TclTokenKindNode.Separator).Select(Name).ToList(); if(parameters.Distinct(StringComparer.Ordinal).Count()!=parameters.Count) Error("Duplicate procedure parameter.",args[1]);
                 // Parameters get slot ids at declaration so the emitted tcl_frame_set calls in the
                 // prologue can use them.
                 foreach(var parameter in parameters) {_variables.Add(parameter); VariableId(parameter);}
@@ -189,7 +190,7 @@ internal sealed class TclCommandTranslator
                 return new TclForNode(ParseScript(args[0].Text,false).Statements,args[1].Text,ParseScript(args[2].Text,false).Statements,ParseScript(args[3].Text,false).Statements);
             case "foreach":
                 Count(args,3,command,"foreach variable {list} {body}"); if(args[1].Kind!=TclTokenKindNode.Group||args[2].Kind!=TclTokenKindNode.Group) Error("foreach list and body must be braced.",command);
-                var loopVariable=Name(args[0]); _variables.Add(loopVariable); var values=TclLexer.Tokenize(args[1].Text).Where(token=>token.Kind!=TclTokenKindNode.End).Select(token=>LiteralValue(token)).ToList();
+                var loopVariable=Name(args[0]); _variables.Add(loopVariable); var values=TclLexer.Tokenize(args[1].Text).Where(token=>token.Kind is not TclTokenKindNode.End and not TclTokenKindNode.Separator).Select(token=>LiteralValue(token)).ToList();
                 return new TclForeachNode(loopVariable,values,ParseScript(args[2].Text,false).Statements);
             case "return":
                 // The value is emitted as a C expression now, so a return outside a procedure is
@@ -233,7 +234,7 @@ internal sealed class TclCommandTranslator
     {
         switch(token.Kind)
         {
-            case TclTokenKindNode.Number: return (CQuote(token.Text),true); case TclTokenKindNode.String: case TclTokenKindNode.Group: return (CQuote(Unescape(token.Text)),true);
+            case TclTokenKindNode.Number: return (CQuote(token.Text),true); case TclTokenKindNode.String: return (Substitute(token),true); case TclTokenKindNode.Group: return (CQuote(token.Text),true);
             case TclTokenKindNode.Variable: _variables.Add(token.Text); return ("tcl_frame_get("+VariableId(token.Text)+")",true); case TclTokenKindNode.Bracket: return (BracketValue(token),true);
             case TclTokenKindNode.Word:
                 // A bare word of the form $name, as produced inside braced bodies, is read as a
@@ -244,6 +245,38 @@ internal sealed class TclCommandTranslator
         }
     }
     private string EmitValue(TclTokenNode token) => Value(token).Item1;
+    /// <summary>
+    /// $name and [command] in a quoted string are substituted; the text between them keeps its
+    /// escapes for Unescape, and the pieces are joined with tcl_concat.
+    /// </summary>
+    private string Substitute(TclTokenNode token)
+    {
+        var text=token.Text; var pieces=new List<string>(); var literal=new StringBuilder(); var index=0;
+        void Flush() {if(literal.Length>0) pieces.Add(CQuote(Unescape(literal.ToString()))); literal.Clear();}
+        while(index<text.Length)
+        {
+            var start=index;
+            if(text[index]=='\\' && index+1<text.Length) {literal.Append(text,index,2); index+=2; continue;}
+            if(text[index]=='$')
+            {
+                index++; while(index<text.Length && (char.IsLetterOrDigit(text[index]) || text[index]=='_')) index++;
+                // A $ with no name after it stays literal text.
+                if(index==start+1) {literal.Append('$'); continue;}
+                Flush(); pieces.Add(EmitValue(new(text[(start+1)..index],TclTokenKindNode.Variable,token.Line,token.Column))); continue;
+            }
+            if(text[index]=='[')
+            {
+                // Nesting is counted as the lexer counts it for bracket tokens.
+                var nesting=1; index++;
+                while(index<text.Length && nesting>0) {var value=text[index++]; if(value=='\\' && index<text.Length) index++; else if(value=='[') nesting++; else if(value==']') nesting--;}
+                if(nesting!=0) Error("Unterminated '[' group.",token);
+                Flush(); pieces.Add(BracketValue(new(text[(start+1)..(index-1)],TclTokenKindNode.Bracket,token.Line,token.Column))); continue;
+            }
+            literal.Append(text[index++]);
+        }
+        Flush();
+        return pieces.Count==0?"\"\"":pieces.Aggregate((left,right)=>"tcl_concat("+left+", "+right+")");
+    }
 
     private string BracketValue(TclTokenNode token)
     {
@@ -476,7 +509,7 @@ internal sealed class TclCommandTranslator
     private static string LiteralValue(TclTokenNode token) => token.Kind switch
     {
         TclTokenKindNode.String => Unescape(token.Text),
-        TclTokenKindNode.Group => Unescape(token.Text),
+        TclTokenKindNode.Group => token.Text,
         _ => token.Text.TrimStart('$'),
     };
     /// <summary>
@@ -485,10 +518,10 @@ internal sealed class TclCommandTranslator
     /// </summary>
     private static string CQuote(string text) => "\""+text.Replace("\\","\\\\",StringComparison.Ordinal).Replace("\"","\\\"",StringComparison.Ordinal).Replace("\r","\\r",StringComparison.Ordinal).Replace("\n","\\n",StringComparison.Ordinal).Replace("\t","\\t",StringComparison.Ordinal)+"\"";
     /// <summary>
-    /// Replacements run in sequence, so \\n first becomes a newline escape check on "\n" before
-    /// backslashes are collapsed; the result can differ from single-pass Tcl unescaping.
+    /// One pass from left to right, so the character after an escaped backslash is never read as
+    /// an escape: \\n gives a backslash and n. \$, \[ and \] give the character itself.
     /// </summary>
-    private static string Unescape(string text) => text.Replace("\\n","\n",StringComparison.Ordinal).Replace("\\r","\r",StringComparison.Ordinal).Replace("\\t","\t",StringComparison.Ordinal).Replace("\\\"","\"",StringComparison.Ordinal).Replace("\\\\","\\",StringComparison.Ordinal);
+    private static string Unescape(string text) => Regex.Replace(text,@"\\([nrt""\\$\[\]])",match=>match.Groups[1].Value switch {"n"=>"\n","r"=>"\r","t"=>"\t",var other=>other});
     private static void Count(IReadOnlyList<TclTokenNode> args,int count,TclTokenNode command,string form) {if(args.Count!=count) throw Syntax("Expected "+form+".",command);}
     private static void RequireGroups(IReadOnlyList<TclTokenNode> args,TclTokenNode command) {if(args.Any(token=>token.Kind!=TclTokenKindNode.Group)) throw Syntax("Loop conditions and bodies must be braced.",command);}
     private static LanguageSyntaxException Syntax(string message,TclTokenNode token)=>new(new(message,token.Line,token.Column));

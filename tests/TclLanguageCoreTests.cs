@@ -47,15 +47,19 @@ public class TclLanguageCoreTests
                 set n [expr {$n - 1}]
             }
             puts ""
-            foreach word {alpha beta gamma} {
+            foreach word {
+                alpha beta
+                gamma
+            } {
                 if {$word eq "beta"} { continue }
                 puts [string toupper $word]
             }
             puts [string length "hello"]
             puts [string range "hello" 1 3]
             puts [expr {7 / 2.0}]
+            puts "n=$n, [string length $word] \$n"
             """;
-        Assert.Equal((0, "55\n13\n321\nALPHA\nGAMMA\n5\nell\n3.5\n"), Run(script));
+        Assert.Equal((0, "55\n13\n321\nALPHA\nGAMMA\n5\nell\n3.5\nn=0, 5 $n\n"), Run(script));
     }
 
     [Fact]
