@@ -68,7 +68,7 @@ internal sealed class TclTranslator
                 var name = SimpleName(args[0], "Expected procedure name.");
                 if (!_procedureNames.Add(name)) Fail($"Duplicate procedure '{name}'.", args[0]);
                 if (args[1].Kind != TclTokenKind.Group || args[2].Kind != TclTokenKind.Group) Fail("proc parameters and body must be braced.", args[1]);
-                var parameters = Lex(args[1].Text).Where(t => t.Kind != TclTokenKind.End).Select(t => SimpleName(t, "Expected parameter name.")).ToList();
+                var parameters = Lex(args[1].Text).Where(t => t.Kind is not TclTokenKind.End and not TclTokenKind.Separator).Select(t => SimpleName(t, "Expected parameter name.")).ToList();
                 if (parameters.Distinct(StringComparer.Ordinal).Count() != parameters.Count) Fail("Duplicate procedure parameter.", args[1]);
                 // The procedure is registered with an empty body before its body is parsed, so
                 // recursive calls inside the body resolve through _procedureNames and ParseBracket
@@ -195,7 +195,9 @@ internal sealed class TclTranslator
         // Anything left outside this character set, such as quotes, brackets or '$' not followed
         // by a name, is rejected rather than passed into C.
         if (!Regex.IsMatch(converted, @"^[A-Za-z0-9_+\-*/%().<>=!&| \t]+$")) throw Diagnostic("Unsupported Tcl expression syntax.", origin);
-        return converted;
+        // Variables are double and C's % takes integers, so a variable or number on either side of it
+        // is cast to long.
+        return Regex.Replace(converted, @"(tcl_var_[A-Za-z0-9_]+|\d+(?:\.\d*)?)\s*%\s*(?=tcl_var_|\d)", "(long)$1 % (long)");
     }
 
     private void EmitStatements(StringBuilder output, IReadOnlyList<TclStatement> statements, int indent)
@@ -257,8 +259,9 @@ internal sealed class TclTranslator
     {
         foreach (var statement in statements)
         {
-            // This error has no source position, so it is reported at line 1, column 1.
+            // These errors have no source position, so they are reported at line 1, column 1.
             if (statement is TclCall call && _procedures.All(p => p.Name != call.Name)) throw new LanguageSyntaxException(new LanguageDiagnostic($"Unknown procedure '{call.Name}'.", 1, 1, "Error"));
+            if (statement is TclCall counted && _procedures.First(p => p.Name == counted.Name) is var callee && callee.Parameters.Count != counted.Arguments.Count) throw new LanguageSyntaxException(new LanguageDiagnostic($"Procedure '{callee.Name}' expects {callee.Parameters.Count} argument(s).", 1, 1, "Error"));
             if (statement is TclIf branch) { ValidateCalls(branch.Yes, procedure); ValidateCalls(branch.No, procedure); }
             if (statement is TclWhile loop) ValidateCalls(loop.Body, procedure);
         }
@@ -290,8 +293,9 @@ internal sealed class TclTranslator
     private static string CString(string value)
     {
         // The token still includes its surrounding quotes, which are stripped here; backslashes
-        // are doubled, so "a\n" prints a backslash followed by n instead of a newline.
-        var content = value[1..^1].Replace("\\", "\\\\", StringComparison.Ordinal).Replace("\"", "\\\"", StringComparison.Ordinal);
+        // are doubled, so "a\n" prints a backslash followed by n instead of a newline, and a line
+        // break inside the string becomes \n, since C string literals cannot span lines.
+        var content = value[1..^1].Replace("\\", "\\\\", StringComparison.Ordinal).Replace("\"", "\\\"", StringComparison.Ordinal).Replace("\r", "\\r", StringComparison.Ordinal).Replace("\n", "\\n", StringComparison.Ordinal);
         return '"' + content + '"';
     }
 
