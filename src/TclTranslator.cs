@@ -101,13 +101,13 @@ internal sealed class TclTranslator
                 return new TclPuts(outputValue.Value, outputValue.Kind);
             case "if":
                 if (args.Count is < 2 or > 4 || args[0].Kind != TclTokenKind.Group || args[1].Kind != TclTokenKind.Group) Fail("Expected if {condition} {body} with optional else {body}.", command);
-                var else1 = Array.Empty<TclStatement>() as IReadOnlyList<TclStatement>;
+                IReadOnlyList<TclStatement> elseBody = Array.Empty<TclStatement>();
                 if (args.Count > 2)
                 {
                     if (args.Count != 4 || args[2].Text != "else" || args[3].Kind != TclTokenKind.Group) Fail("Expected else {body}.", args[2]);
-                    else1 = ParseScript(args[3].Text, false).Statements;
+                    elseBody = ParseScript(args[3].Text, false).Statements;
                 }
-                return new TclIf(RenderExpression(args[0].Text, args[0]), ParseScript(args[1].Text, false).Statements, else1);
+                return new TclIf(RenderExpression(args[0].Text, args[0]), ParseScript(args[1].Text, false).Statements, elseBody);
             case "while":
                 RequireCount(args, 2, command, "while {condition} {body}");
                 if (args[0].Kind != TclTokenKind.Group || args[1].Kind != TclTokenKind.Group) Fail("while condition and body must be braced.", command);
