@@ -505,7 +505,7 @@ internal sealed class TclCommandTranslator
         // tcl_frames.
         id=_variableIds.Count; _variableIds.Add(name,id); _variables.Add(name); return id;
     }
-    private static string Name(TclTokenNode token) {var name=token.Kind==TclTokenKindNode.Variable?token.Text:token.Text; if(!Regex.IsMatch(name,@"^[A-Za-z_][A-Za-z0-9_]*$")) throw Syntax("Expected a simple variable or procedure name.",token); return name;}
+    private static string Name(TclTokenNode token) {if(!Regex.IsMatch(token.Text,@"^[A-Za-z_][A-Za-z0-9_]*$")) throw Syntax("Expected a simple variable or procedure name.",token); return token.Text;}
     private static string LiteralValue(TclTokenNode token) => token.Kind switch
     {
         TclTokenKindNode.String => Unescape(token.Text),
@@ -612,7 +612,7 @@ internal sealed class TclCommandTranslator
                 var word=source[start..index];
                 // Words that parse as invariant-culture floating point become Number tokens; for
                 // example 1e3 and -2.5 qualify.
-                tokens.Add(new(word,double.TryParse(word,System.Globalization.NumberStyles.Float,CultureInfo.InvariantCulture,out _)?TclTokenKindNode.Number:TclTokenKindNode.Word,tokenLine,tokenColumn));
+                tokens.Add(new(word,double.TryParse(word,NumberStyles.Float,CultureInfo.InvariantCulture,out _)?TclTokenKindNode.Number:TclTokenKindNode.Word,tokenLine,tokenColumn));
             }
             tokens.Add(new("<end>",TclTokenKindNode.End,line,column)); return tokens;
         }
