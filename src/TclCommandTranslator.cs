@@ -155,12 +155,12 @@ internal sealed class TclCommandTranslator
                 // The procedure is registered before its body is parsed, so the body may call
                 // itself recursively.
                 var procedure=new TclProcedureNode(name,parameters,[]); _procedures.Add(procedure); procedure.Body.AddRange(ParseScript(args[2].Text,false).Statements);
-            } else statements.Add(ParseCommand(command,args,topLevel));
+            } else statements.Add(ParseCommand(command,args));
         }
         return new(statements);
     }
 
-    private TclStatementNode ParseCommand(TclTokenNode command,IReadOnlyList<TclTokenNode> args,bool topLevel)
+    private TclStatementNode ParseCommand(TclTokenNode command,IReadOnlyList<TclTokenNode> args)
     {
         switch(command.Text)
         {
@@ -204,9 +204,8 @@ internal sealed class TclCommandTranslator
                 {
                     var procedure=_procedures.First(item=>item.Name==command.Text); if(args.Count!=procedure.Parameters.Count) Error($"Procedure '{procedure.Name}' expects {procedure.Parameters.Count} argument(s).",command); return new TclCallNode(procedure.Name,args.Select(EmitValue).ToList());
                 }
-                // Both branches raise the same error; unknown commands are rejected at every
-                // nesting level.
-                if(topLevel && command.Text.Length > 0) Error("Unsupported Tcl command '"+command.Text+"'.",command); Error("Unsupported Tcl command '"+command.Text+"'.",command); return null!;
+                // Unknown commands are rejected at every nesting level.
+                Error("Unsupported Tcl command '"+command.Text+"'.",command); return null!;
         }
     }
     private TclIfNode ParseIf(TclTokenNode command,IReadOnlyList<TclTokenNode> args)
