@@ -145,7 +145,7 @@ internal sealed class TclCommandTranslator
             {
                 // Procedures are declared while the top level is parsed, so a call is accepted
                 // only after its proc has appeared earlier in the script.
-                if(!topLevel) Error("Procedures must be declared at top level.",command); Count(args,3,command,"proc name {parameters} {body}");
+                if(!topLevel) Error("Procedures must be declared at top level.",command); RequireCount(args,3,command,"proc name {parameters} {body}");
                 var name=Name(args[0]); if(!_procedureNames.Add(name)) Error("Duplicate procedure '"+name+"'.",args[0]);
                 if(args[1].Kind!=TclTokenKindNode.Group||args[2].Kind!=TclTokenKindNode.Group) Error("proc parameters and body must be braced.",args[1]);
                 var parameters=TclLexer.Tokenize(args[1].Text).Where(token=>token.Kind is not TclTokenKindNode.End and not TclTokenKindNode.Separator).Select(Name).ToList(); if(parameters.Distinct(StringComparer.Ordinal).Count()!=parameters.Count) Error("Duplicate procedure parameter.",args[1]);
@@ -165,7 +165,7 @@ internal sealed class TclCommandTranslator
         switch(command.Text)
         {
             case "set":
-                Count(args,2,command,"set name value");
+                RequireCount(args,2,command,"set name value");
                 var name=Name(args[0]); _variables.Add(name); return new TclSetNode(name,Value(args[1]));
             case "puts":
                 var noNewline = args.Count>0 && args[0].Text=="-nonewline"; var valueIndex=noNewline?1:0;
@@ -181,22 +181,22 @@ internal sealed class TclCommandTranslator
                 else {Error("Expected gets ?stdin? variableName.",command); return null!;}
                 _variables.Add(variable); return new TclGetsNode(variable);
             case "expr":
-                Count(args,1,command,"expr {expression}"); if(args[0].Kind!=TclTokenKindNode.Group) Error("expr requires one braced expression.",args[0]); CompileExpression(args[0].Text,args[0]); return new TclExprNode(args[0].Text);
+                RequireCount(args,1,command,"expr {expression}"); if(args[0].Kind!=TclTokenKindNode.Group) Error("expr requires one braced expression.",args[0]); CompileExpression(args[0].Text,args[0]); return new TclExprNode(args[0].Text);
             case "if": return ParseIf(command,args);
             case "while":
-                Count(args,2,command,"while {condition} {body}"); RequireGroups(args,command); CompileExpression(args[0].Text,args[0]); return new TclWhileNode(args[0].Text,ParseScript(args[1].Text,false).Statements);
+                RequireCount(args,2,command,"while {condition} {body}"); RequireGroups(args,command); CompileExpression(args[0].Text,args[0]); return new TclWhileNode(args[0].Text,ParseScript(args[1].Text,false).Statements);
             case "for":
-                Count(args,4,command,"for {start} {test} {next} {body}"); RequireGroups(args,command); CompileExpression(args[1].Text,args[1]);
+                RequireCount(args,4,command,"for {start} {test} {next} {body}"); RequireGroups(args,command); CompileExpression(args[1].Text,args[1]);
                 return new TclForNode(ParseScript(args[0].Text,false).Statements,args[1].Text,ParseScript(args[2].Text,false).Statements,ParseScript(args[3].Text,false).Statements);
             case "foreach":
-                Count(args,3,command,"foreach variable {list} {body}"); if(args[1].Kind!=TclTokenKindNode.Group||args[2].Kind!=TclTokenKindNode.Group) Error("foreach list and body must be braced.",command);
+                RequireCount(args,3,command,"foreach variable {list} {body}"); if(args[1].Kind!=TclTokenKindNode.Group||args[2].Kind!=TclTokenKindNode.Group) Error("foreach list and body must be braced.",command);
                 var loopVariable=Name(args[0]); _variables.Add(loopVariable); var values=TclLexer.Tokenize(args[1].Text).Where(token=>token.Kind is not TclTokenKindNode.End and not TclTokenKindNode.Separator).Select(token=>LiteralValue(token)).ToList();
                 return new TclForeachNode(loopVariable,values,ParseScript(args[2].Text,false).Statements);
             case "return":
                 // The value is emitted as a C expression now, so a return outside a procedure is
                 // only rejected later, during emission.
                 if(args.Count>1) Error("return accepts at most one value.",command); return new TclReturnNode(args.Count==0?"\"\"":EmitValue(args[0]));
-            case "break": case "continue": Count(args,0,command,command.Text); return new TclFlowNode(command.Text);
+            case "break": case "continue": RequireCount(args,0,command,command.Text); return new TclFlowNode(command.Text);
             case "string":
                 if(args.Count<2) Error("Expected string subcommand arguments.",command); foreach(var arg in args.Skip(1)) EmitValue(arg); return new TclStringCommandNode(args.ToList());
             default:
@@ -521,7 +521,7 @@ internal sealed class TclCommandTranslator
     /// an escape: \\n gives a backslash and n. \$, \[ and \] give the character itself.
     /// </summary>
     private static string Unescape(string text) => Regex.Replace(text,@"\\([nrt""\\$\[\]])",match=>match.Groups[1].Value switch {"n"=>"\n","r"=>"\r","t"=>"\t",var other=>other});
-    private static void Count(IReadOnlyList<TclTokenNode> args,int count,TclTokenNode command,string form) {if(args.Count!=count) throw Syntax("Expected "+form+".",command);}
+    private static void RequireCount(IReadOnlyList<TclTokenNode> args,int count,TclTokenNode command,string form) {if(args.Count!=count) throw Syntax("Expected "+form+".",command);}
     private static void RequireGroups(IReadOnlyList<TclTokenNode> args,TclTokenNode command) {if(args.Any(token=>token.Kind!=TclTokenKindNode.Group)) throw Syntax("Loop conditions and bodies must be braced.",command);}
     private static LanguageSyntaxException Syntax(string message,TclTokenNode token)=>new(new(message,token.Line,token.Column));
     private static void Error(string message,TclTokenNode token) => throw Syntax(message,token);
