@@ -1,5 +1,3 @@
-using LanguageCore;
-
 namespace TclCore;
 
 /// <summary>
