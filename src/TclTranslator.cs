@@ -260,8 +260,11 @@ internal sealed class TclTranslator
         foreach (var statement in statements)
         {
             // These errors have no source position, so they are reported at line 1, column 1.
-            if (statement is TclCall call && _procedures.All(p => p.Name != call.Name)) throw new LanguageSyntaxException(new LanguageDiagnostic($"Unknown procedure '{call.Name}'.", 1, 1, "Error"));
-            if (statement is TclCall counted && _procedures.First(p => p.Name == counted.Name) is var callee && callee.Parameters.Count != counted.Arguments.Count) throw new LanguageSyntaxException(new LanguageDiagnostic($"Procedure '{callee.Name}' expects {callee.Parameters.Count} argument(s).", 1, 1, "Error"));
+            if (statement is TclCall call)
+            {
+                var callee = _procedures.FirstOrDefault(p => p.Name == call.Name) ?? throw new LanguageSyntaxException(new LanguageDiagnostic($"Unknown procedure '{call.Name}'.", 1, 1, "Error"));
+                if (callee.Parameters.Count != call.Arguments.Count) throw new LanguageSyntaxException(new LanguageDiagnostic($"Procedure '{callee.Name}' expects {callee.Parameters.Count} argument(s).", 1, 1, "Error"));
+            }
             if (statement is TclIf branch) { ValidateCalls(branch.Yes, procedure); ValidateCalls(branch.No, procedure); }
             if (statement is TclWhile loop) ValidateCalls(loop.Body, procedure);
         }
